@@ -1,0 +1,62 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace TpdHostAgent.Tests
+{
+    /// <summary>
+    /// A copy of the program's folder, with a registry of its own, where the CLI runs under mono
+    /// as a user would run it.
+    /// </summary>
+    public class Cli : IDisposable
+    {
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "tpdtest-" + Guid.NewGuid().ToString("N"));
+
+        public Cli()
+        {
+            Directory.CreateDirectory(Folder);
+            string built = AppDomain.CurrentDomain.BaseDirectory;
+            foreach (string file in Directory.GetFiles(built, "TpdHost*").Concat(Directory.GetFiles(built, "*.so")))
+                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+        }
+
+        public string LogText
+        {
+            get { return string.Concat(Directory.GetFiles(Path.Combine(Folder, "log")).Select(File.ReadAllText)); }
+        }
+
+        public string Run(params string[] args)
+        {
+            var start = new ProcessStartInfo("mono", Path.Combine(Folder, "TpdHostAgent.exe") + " " + string.Join(" ", args));
+            start.WorkingDirectory = Folder;
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true; start.RedirectStandardError = true;
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
+
+        /// <summary>
+        /// Waits up to a minute for the log to hold the text.
+        /// </summary>
+        public void WaitForLog(string text)
+        {
+            for (int i = 0; i < 120 && !(Directory.Exists(Path.Combine(Folder, "log")) && LogText.Contains(text)); i++)
+                Thread.Sleep(500);
+            Assert.Contains(text, LogText);
+        }
+
+        public void Dispose()
+        {
+            if (File.Exists(Path.Combine(Folder, "TpdHostAgent.lock"))) Run("stop");
+            Directory.Delete(Folder, true);
+        }
+    }
+}
