@@ -8,12 +8,17 @@ using Xunit;
 namespace TpdHostAgent.Tests
 {
     /// <summary>
-    /// A copy of the program's folder, with a registry of its own, where the CLI runs under mono
+    /// A copy of the program's folder, with a registry and the stand-in's state of its own, where the CLI runs under mono
     /// as a user would run it.
     /// </summary>
     public class Cli : IDisposable
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "tpdtest-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>
+        /// The stand-in's device list, when not the one in stubs/.
+        /// </summary>
+        public string Devices;
 
         public Cli()
         {
@@ -35,6 +40,8 @@ namespace TpdHostAgent.Tests
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true; start.RedirectStandardError = true;
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
+            start.EnvironmentVariables["TPD_STUB_STATE"] = Path.Combine(Folder, "state");
+            if (Devices != null) start.EnvironmentVariables["TPD_STUB_DEVICES"] = Devices;
             using (Process process = Process.Start(start))
             {
                 string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
