@@ -1,6 +1,7 @@
-/* Stand-in for the Windows SCSI port driver and the arrays' devices behind it, as TpdHostInfo.dll
- * calls them through kernel32.dll (CreateFile, DeviceIoControl with IOCTL_SCSI_PASS_THROUGH,
- * CloseHandle); TpdHostInfo.dll.config maps kernel32.dll here.
+/* Stand-in for the Windows SCSI port driver and the arrays' devices behind it, and for the disks'
+ * free space and the iSCSI initiator, as TpdHostInfo.dll calls them through kernel32.dll
+ * (CreateFile, DeviceIoControl with IOCTL_SCSI_PASS_THROUGH, CloseHandle, GetDiskFreeSpace) and
+ * iscsidsc.dll (GetIScsiInitiatorNodeName); TpdHostInfo.dll.config maps both here.
  * The devices are listed in a text file: $TPD_STUB_DEVICES, else devices.txt in STUB_DIR.
  * An enclosure device keeps the host information sent to its InServ in a file per InServ, in the
  * folder $TPD_STUB_STATE, else state/ in STUB_DIR, so that a later process reads it back. */
@@ -10,6 +11,8 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
+#include <sys/statvfs.h>
+#include <unistd.h>
 
 #define IOCTL_SCSI_PASS_THROUGH 0x4D004
 #define CHECK_CONDITION 2
@@ -175,4 +178,26 @@ int CloseHandle(handle *h)
 {
     free(h);
     return 1;
+}
+
+/* Clusters are the file system's fragments, in sectors of 512 bytes; counts stop at 32 bits. */
+int GetDiskFreeSpaceA(const char *root, uint32_t *sectors_per_cluster, uint32_t *bytes_per_sector,
+                      uint32_t *free_clusters, uint32_t *total_clusters)
+{
+    struct statvfs fs;
+    if (statvfs(root, &fs) != 0) return 0;
+    *bytes_per_sector = 512;
+    *sectors_per_cluster = fs.f_frsize / 512;
+    *free_clusters = fs.f_bavail > UINT32_MAX ? UINT32_MAX : fs.f_bavail;
+    *total_clusters = fs.f_blocks > UINT32_MAX ? UINT32_MAX : fs.f_blocks;
+    return 1;
+}
+
+/* The initiator's default node name, made from this host's name. */
+uint32_t GetIScsiInitiatorNodeNameA(char *name)
+{
+    char host[190];
+    if (gethostname(host, sizeof host) != 0) return (uint32_t)errno;
+    snprintf(name, 224, "iqn.1991-05.com.microsoft:%s", host);
+    return 0;
 }

@@ -16,13 +16,15 @@ namespace TpdHostAgent.Tests
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "tpdtest-" + Guid.NewGuid().ToString("N"));
 
         /// <summary>
-        /// The stand-in's device list, when not the one in stubs/.
+        /// The stand-in's device list, when not the one in stubs/, and its state folder.
         /// </summary>
         public string Devices;
+        public string State;
 
         public Cli()
         {
             Directory.CreateDirectory(Folder);
+            State = Path.Combine(Folder, "state");
             string built = AppDomain.CurrentDomain.BaseDirectory;
             foreach (string file in Directory.GetFiles(built, "TpdHost*").Concat(Directory.GetFiles(built, "*.so")))
                 File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
@@ -40,7 +42,7 @@ namespace TpdHostAgent.Tests
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true; start.RedirectStandardError = true;
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
-            start.EnvironmentVariables["TPD_STUB_STATE"] = Path.Combine(Folder, "state");
+            start.EnvironmentVariables["TPD_STUB_STATE"] = State;
             if (Devices != null) start.EnvironmentVariables["TPD_STUB_DEVICES"] = Devices;
             using (Process process = Process.Start(start))
             {
@@ -51,12 +53,17 @@ namespace TpdHostAgent.Tests
         }
 
         /// <summary>
-        /// Waits up to a minute for the log to hold the text.
+        /// Waits up to a minute for the condition.
         /// </summary>
+        public static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 120 && !condition(); i++)
+                Thread.Sleep(500);
+        }
+
         public void WaitForLog(string text)
         {
-            for (int i = 0; i < 120 && !(Directory.Exists(Path.Combine(Folder, "log")) && LogText.Contains(text)); i++)
-                Thread.Sleep(500);
+            WaitFor(() => Directory.Exists(Path.Combine(Folder, "log")) && LogText.Contains(text));
             Assert.Contains(text, LogText);
         }
 
