@@ -39,8 +39,9 @@ namespace TpdHostAgent.Tests
                 string bad = cli.Run("inq 1:2:x:0");
                 Assert.StartsWith("port, bus, taget and lun should be integers\nUsage:", bad);
                 Assert.EndsWith("'TpdHostAgent rec'\n", bad);
-                Assert.StartsWith("Usage:", cli.Run("inq 1:2"));
-                Assert.EndsWith("'TpdHostAgent rec'\n", cli.Run("inq 1:2"));
+                string shortAddress = cli.Run("inq 1:2");
+                Assert.StartsWith("Usage:", shortAddress);
+                Assert.EndsWith("'TpdHostAgent rec'\n", shortAddress);
             }
         }
     }
