@@ -8,8 +8,8 @@ using Xunit;
 namespace TpdHostAgent.Tests
 {
     /// <summary>
-    /// A copy of the program's folder, with a registry and the stand-in's state of its own, where the CLI runs under mono
-    /// as a user would run it.
+    /// A copy of the program's folder, with a registry and the stand-in's state of its own, where
+    /// the CLI runs under mono as a user would run it.
     /// </summary>
     public class Cli : IDisposable
     {
@@ -40,7 +40,8 @@ namespace TpdHostAgent.Tests
             var start = new ProcessStartInfo("mono", Path.Combine(Folder, "TpdHostAgent.exe") + " " + string.Join(" ", args));
             start.WorkingDirectory = Folder;
             start.UseShellExecute = false;
-            start.RedirectStandardOutput = true; start.RedirectStandardError = true;
+            start.RedirectStandardOutput = true;
+            start.RedirectStandardError = true;
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
             start.EnvironmentVariables["TPD_STUB_STATE"] = State;
             if (Devices != null) start.EnvironmentVariables["TPD_STUB_DEVICES"] = Devices;

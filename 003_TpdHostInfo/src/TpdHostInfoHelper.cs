@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -68,7 +67,7 @@ namespace TpdHostInfo
         public bool SendHostInfo(Dictionary<string, string> info)
         {
             bool sent = true;
-            foreach (string inserv in inservs.Keys.ToList())
+            foreach (string inserv in inservs.Keys)
                 sent &= SendHostInfo(inserv, info);
             return sent;
         }
