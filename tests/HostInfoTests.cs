@@ -102,5 +102,44 @@ namespace TpdHostAgent.Tests
                 Assert.Equal(2, cli.Run("rec").Split('\n').Count(line => line == "LUN_1:0:2:3=ARRAY-TWO"));
             }
         }
+
+        [Fact]
+        public void ServiceSendsTwoTokensChangedAtOnceToEveryInServ()
+        {
+            using (var cli = new Cli())
+            {
+                cli.Devices = Path.Combine(cli.Folder, "devices.txt");
+                string enclosures = "0 0 1 0 13 ZENTETRA SES ARRAY-ONE\n1 0 2 0 13 ZENTETRA SES ARRAY-TWO\n";
+                File.WriteAllText(cli.Devices, enclosures + "0 0 1 1 0 ZENTETRA VV ARRAY-ONE\n1 0 2 3 0 ZENTETRA VV ARRAY-TWO\n");
+                // The arrays are read only every 100 seconds; the cycles between compare with what
+                // was sent last.
+                cli.Run("set RefreshInterval 2");
+                cli.Run("set PushInterval 100");
+                cli.Run("start");
+                Cli.WaitFor(() => cli.Run("rec").Split('\n').Count(line => line == "LUN_0:0:1:1=ARRAY-ONE") == 2);
+
+                File.WriteAllText(cli.Devices, enclosures + "0 0 1 1 0 ZENTETRA VV ARRAY-TWO\n1 0 2 3 0 ZENTETRA VV ARRAY-ONE\n");
+                Cli.WaitFor(() => cli.Run("rec").Split('\n').Count(line => line == "LUN_1:0:2:3=ARRAY-ONE") == 2);
+                string rec = cli.Run("rec");
+                Assert.Equal(2, rec.Split('\n').Count(line => line == "LUN_0:0:1:1=ARRAY-TWO"));
+                Assert.Equal(2, rec.Split('\n').Count(line => line == "LUN_1:0:2:3=ARRAY-ONE"));
+            }
+        }
+
+        [Fact]
+        public void ServiceRetriesACycleThatFailsOncePerRefreshInterval()
+        {
+            using (var cli = new Cli())
+            {
+                // A host without the iSCSI initiator's library: collecting the host information throws.
+                string config = Path.Combine(cli.Folder, "TpdHostInfo.dll.config");
+                File.WriteAllText(config, File.ReadAllText(config).Replace("\"iscsidsc.dll\" target=\"libwinapi.so\"", "\"iscsidsc.dll\" target=\"libmissing.so\""));
+                cli.Run("set RefreshInterval 2");
+                cli.Run("start");
+                cli.WaitForLog("Exception: System.DllNotFoundException");
+                Thread.Sleep(5000);
+                Assert.InRange(cli.LogText.Split('\n').Count(line => line.Contains("] Exception: ")), 2, 4);
+            }
+        }
     }
 }

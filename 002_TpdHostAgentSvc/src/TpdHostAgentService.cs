@@ -126,7 +126,7 @@ namespace TpdHostAgentSvc
         }
         LogBase.TraceLevel = traceLevel;
         // These casts expect int values; a missing key or a value of another type throws, the
-        // catch below runs and no worker is started.
+        // catch below runs, no worker is started and the start fails.
         LogBase.MaxLogfileNumber = (int)ConfigSetting[TpdHostAgentSettingaParam.LogfileCount];
         RefreshInterval = (int)ConfigSetting[TpdHostAgentSettingaParam.RefreshInterval];
         PushInterval = (int)ConfigSetting[TpdHostAgentSettingaParam.PushInterval];
@@ -169,6 +169,7 @@ namespace TpdHostAgentSvc
         TpdHostInfo.Util.PrintException(e);
         LogMyTrace.Write(TraceLevel.Minimal, "OnStart Aborting");
         if (Worker != null) Worker.Dispose();
+        throw;
       }
     }
 
@@ -192,12 +193,13 @@ namespace TpdHostAgentSvc
       {
         // create a string list to hold a list of inserv which hostinfo has changed
         List<string> infoChanged = new List<string>();
-        //grabs and collects initial host data
-        TpdHostInfo.Log.Write(TraceLevel.Verbose, "Generating hostinfo");
-        Dictionary<string, string> newInfo = helper.GetHostInfo(true);
 
         try
         {
+          //grabs and collects initial host data
+          TpdHostInfo.Log.Write(TraceLevel.Verbose, "Generating hostinfo");
+          Dictionary<string, string> newInfo = helper.GetHostInfo(true);
+
           // only for debug purpose,it is hard to test ReceiveHostInfo functionality because it takes longer than SendHostInfo
           // so if bForceReceive is true, we call ReceiveHostInfo at every cycle
           if (this.bForceReceive) pushInterval = 1;
@@ -306,10 +308,11 @@ namespace TpdHostAgentSvc
           LogMyTrace.Write(TraceLevel.Info, "Worker_DoWork: Recreating TpdHostInfoHelper");
 
           // A fresh helper and emptied saved info make the next comparison find a change and
-          // resend. This path has no sleep, so the next cycle starts at once.
+          // resend. The next cycle waits the refresh interval, as after a cycle that succeeds.
           helper = new TpdHostInfo.TpdHostInfoHelper();
           savedInfoSingleInserv.Clear();
           savedInfoDict.Clear();
+          Thread.Sleep(Convert.ToInt32(refreshInterval) * 1000);
         }
       }
     }
@@ -356,19 +359,21 @@ namespace TpdHostAgentSvc
 
             // compare next saved info with new info
             string savedVal = "";
-            // Only tokens not starting with MSS reach here. An array id is added once per
-            // differing token, so the list can hold the same id several times.
+            // Only tokens not starting with MSS reach here. The first differing token adds the
+            // array id once and ends the comparison for that array.
             if (!savedInfo.TryGetValue(key, out savedVal))
             {
               TpdHostInfo.Log.Write(TraceLevel.Verbose, "New token: " + key + " for InServ " + inservId);
               LogMyTrace.Write(TraceLevel.Verbose, "HostInfoChanged: New token: " + key + " for InServ " + inservId);
               infoChanged.Add(inservId);
+              break;
             }
             else if (!newInfo[key].Equals(savedVal))
             {
               TpdHostInfo.Log.Write(TraceLevel.Verbose, "Value changed " + newInfo[key]);
               LogMyTrace.Write(TraceLevel.Verbose, "HostInfoChanged: Value changed " + newInfo[key]);
               infoChanged.Add(inservId);
+              break;
             }
           }
         }
