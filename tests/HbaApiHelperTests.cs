@@ -30,6 +30,8 @@ namespace TpdHostAgent.Tests
                     mappings.Select(m => m.ScsiId.OSDeviceName + " " + m.ScsiId.ScsiBusNumber + ":" + m.ScsiId.ScsiTargetNumber + ":" + m.ScsiId.ScsiOSLun + " " + m.FcpId.FcId.ToString("x")));
                 Assert.Equal("20-01-00-02-AC-00-0F-12", BitConverter.ToString(mappings[1].FcpId.PortWWN));
                 Assert.Equal(2ul, mappings[1].FcpId.FcpLun);
+                // A WWN that no port of the adapter has: the library's error leaves no mapping.
+                Assert.Empty(hba.GetFcpTargetMappingV2(handle, new byte[8]));
 
                 Assert.StartsWith("HBA_API: GetAdapterName Failed. Index = 1 Err = ", Assert.Throws<Exception>(() => hba.GetAdapterName(1)).Message);
                 Assert.Equal("Exception in HBA_API: GetAdapterPortAttributes(" + handle + ", 2). Error = 6", Assert.Throws<Exception>(() => hba.GetAdapterPortAttributes(handle, 2)).Message);

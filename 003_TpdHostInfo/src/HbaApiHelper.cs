@@ -244,7 +244,9 @@ namespace TpdHostInfo
             }
 
 
-            list = IntPtr_To_HBA_FCPTARGETMAPPINGV2(map);
+            // The block is read only when the call succeeded; on an error status it may hold no
+            // entries, or fewer than NumberOfEntries says, and the list stays empty.
+            list = err == HBA_STATUS_OK ? IntPtr_To_HBA_FCPTARGETMAPPINGV2(map) : new List<HBA_FCPSCSIENTRYV2>();
 
             // The list holds managed objects filled from the buffer, so it stays valid after the
             // buffer is freed.
