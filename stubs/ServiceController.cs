@@ -52,6 +52,13 @@ public class ServiceController
     }
 
     /// <summary>
+    /// Holds no handle of its own; there for the CLI's calls, as on Windows.
+    /// </summary>
+    public void Dispose()
+    {
+    }
+
+    /// <summary>
     /// SIGTERM, on which mono-service calls the service's OnStop and ends.
     /// </summary>
     public void Stop()

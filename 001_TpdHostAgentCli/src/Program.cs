@@ -86,7 +86,14 @@ namespace TpdHostAgentCli
                             return;
                         }
                     }
-                    int val = Convert.ToInt32(args[2]);
+                    int val;
+                    // An empty value, or one beyond the integer range, is refused the same way.
+                    if (!Util.ConvertToInt(args[2], out val))
+                    {
+                        Console.WriteLine("Only interger values supported");
+                        Usage();
+                        return;
+                    }
 
                     if (args[1].Equals("RefreshInterval", StringComparison.InvariantCultureIgnoreCase))
                     {
@@ -279,8 +286,8 @@ namespace TpdHostAgentCli
                         HiddenUsage();
                         return;
                     }
-                    result = helper.DoScsiInquiry(@"\\.\ScsiPort" + elements[0] + ":", out inquiry, new byte[] { (byte)elements[1], (byte)elements[2], (byte)elements[3] });
                 }
+                result = helper.DoScsiInquiry(@"\\.\ScsiPort" + elements[0] + ":", out inquiry, new byte[] { (byte)elements[1], (byte)elements[2], (byte)elements[3] });
             }
             else
             {
@@ -368,6 +375,9 @@ namespace TpdHostAgentCli
         {
             try
             {
+                // The ones made by the last call are released before they are replaced.
+                if (svcCtr != null) svcCtr.Dispose();
+                if (tpdSvc != null) tpdSvc.Dispose();
                 tpdSvc = new TpdHostAgentSvc.TpdHostAgentService();
                 svcCtr = new ServiceController(tpdSvc.ServiceName);
             }
