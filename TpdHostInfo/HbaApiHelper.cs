@@ -290,7 +290,7 @@ namespace TpdHostInfo
             pa.PortSupportedFc4Types = new byte[32];
             pa.PortActiveFc4Types = new byte[32];
             pa.PortSymbolicName = new string(' ', NumberOfMappingV2Entries);
-            pa.SDeviceName = new string(' ', NumberOfMappingV2Entries);
+            pa.OSDeviceName = new string(' ', NumberOfMappingV2Entries);
             pa.FabricName = new byte[8];
 
             return pa;

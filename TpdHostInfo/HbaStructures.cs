@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace TpdHostInfo
 {
     // The SNIA HBA API structures that HbaApiHelper exchanges with hbaapi.dll, laid out as hbaapi.h
-    // lays them out. SDeviceName is the header's OSDeviceName of HBA_PORTATTRIBUTES.
+    // lays them out.
 
     /// <summary>
     /// The C library's struct tm, as the build date of HBA_LIBRARYATTRIBUTES.
@@ -41,7 +41,7 @@ namespace TpdHostInfo
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)] public byte[] NodeWWN, PortWWN;
         public uint PortFcId, PortType, PortState, PortSupportedClassofService;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)] public byte[] PortSupportedFc4Types, PortActiveFc4Types;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string PortSymbolicName, SDeviceName;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string PortSymbolicName, OSDeviceName;
         public uint PortSupportedSpeed, PortSpeed, PortMaxFrameSize;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)] public byte[] FabricName;
         public uint NumberofDiscoveredPorts;

@@ -22,7 +22,7 @@ namespace TpdHostAgent.Tests
                 Assert.Equal(new object[] { "STUBVENDOR", "SN20001", "FC2000", 2u }, new object[] { adapter.Manufacturer, adapter.SerialNumber, adapter.Model, adapter.NumberOfPorts });
                 HBA_PORTATTRIBUTES port = hba.GetAdapterPortAttributes(handle, 1);
                 Assert.Equal("21-01-00-1B-32-A1-B2-C3", BitConverter.ToString(port.PortWWN));
-                Assert.Equal(new object[] { 0x010200u, "host1", 1u }, new object[] { port.PortFcId, port.SDeviceName, port.NumberofDiscoveredPorts });
+                Assert.Equal(new object[] { 0x010200u, "host1", 1u }, new object[] { port.PortFcId, port.OSDeviceName, port.NumberofDiscoveredPorts });
                 Assert.Equal("21-01-00-02-AC-00-0F-34", BitConverter.ToString(hba.GetDiscoveredPortAttributes(handle, 1, 0).PortWWN));
 
                 var mappings = hba.GetFcpTargetMappingV2(handle, hba.GetAdapterPortAttributes(handle, 0).PortWWN);
