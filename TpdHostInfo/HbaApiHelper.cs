@@ -9,7 +9,7 @@ namespace TpdHostInfo
     {
 
         public const int HBA_STATUS_OK = 0;
-        public const int NumberOfMappingV2Entries = 256;
+        public const int AttributeStringLength = 256;
 
         [DllImport("hbaapi.dll")]
         private static extern int HBA_LoadLibrary();
@@ -170,9 +170,9 @@ namespace TpdHostInfo
         {
             HBA_LIBRARYATTRIBUTES Attributes = new HBA_LIBRARYATTRIBUTES();
             HBA_LIBRARYATTRIBUTES Attributes1 = new HBA_LIBRARYATTRIBUTES();
-            Attributes.LibPath = new string('X', NumberOfMappingV2Entries);
-            Attributes.VName = new string('Y', NumberOfMappingV2Entries);
-            Attributes.VVersion = new string('Z', NumberOfMappingV2Entries);
+            Attributes.LibPath = new string('X', AttributeStringLength);
+            Attributes.VName = new string('Y', AttributeStringLength);
+            Attributes.VVersion = new string('Z', AttributeStringLength);
 
 
             var err1 = HBA_GetVendorLibraryAttributes(AdapterIndex, out Attributes);
@@ -258,23 +258,22 @@ namespace TpdHostInfo
 
         /// <summary>
         /// Gives every field a fixed length: 256 characters for most strings, 64 for Manufacturer
-        /// and SerialNumber, and 8 bytes for NodeWWN. NumberOfMappingV2Entries is used here only as
-        /// a string length.
+        /// and SerialNumber, and 8 bytes for NodeWWN.
         /// </summary>
         HBA_ADAPTERATTRIBUTES Create_HBA_ADAPTERATTRIBUTES()
         {
 
             HBA_ADAPTERATTRIBUTES a = new HBA_ADAPTERATTRIBUTES();
-            a.DriverName = new string(' ', NumberOfMappingV2Entries);
-            a.DriverVersion = new string(' ', NumberOfMappingV2Entries);
-            a.FirmwareVersion = new string(' ', NumberOfMappingV2Entries);
-            a.HardwareVersion = new string(' ', NumberOfMappingV2Entries);
+            a.DriverName = new string(' ', AttributeStringLength);
+            a.DriverVersion = new string(' ', AttributeStringLength);
+            a.FirmwareVersion = new string(' ', AttributeStringLength);
+            a.HardwareVersion = new string(' ', AttributeStringLength);
             a.Manufacturer = new string(' ', 64);
-            a.Model = new string(' ', NumberOfMappingV2Entries);
-            a.ModelDescription = new string(' ', NumberOfMappingV2Entries);
-            a.NodeSymbolicName = new string(' ', NumberOfMappingV2Entries);
+            a.Model = new string(' ', AttributeStringLength);
+            a.ModelDescription = new string(' ', AttributeStringLength);
+            a.NodeSymbolicName = new string(' ', AttributeStringLength);
             a.NodeWWN = new byte[8];
-            a.OptionROMVersion = new string(' ', NumberOfMappingV2Entries);
+            a.OptionROMVersion = new string(' ', AttributeStringLength);
             a.SerialNumber = new string(' ', 64);
             return a;
         }
@@ -289,8 +288,8 @@ namespace TpdHostInfo
             pa.PortWWN = new byte[8];
             pa.PortSupportedFc4Types = new byte[32];
             pa.PortActiveFc4Types = new byte[32];
-            pa.PortSymbolicName = new string(' ', NumberOfMappingV2Entries);
-            pa.OSDeviceName = new string(' ', NumberOfMappingV2Entries);
+            pa.PortSymbolicName = new string(' ', AttributeStringLength);
+            pa.OSDeviceName = new string(' ', AttributeStringLength);
             pa.FabricName = new byte[8];
 
             return pa;
