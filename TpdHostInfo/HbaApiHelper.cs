@@ -55,11 +55,11 @@ namespace TpdHostInfo
         public HbaApiHelper()
         {
             Load();
-            int version = GetVersion();
+            GetVersion();
             int num_of_adapters = GetNumberOfAdapters();
             for (int i = 0; i < num_of_adapters; ++i)
             {
-                var vendorInfo = GetVendorLibraryAttributes((uint)i);
+                GetVendorLibraryAttributes((uint)i);
             }
 
 
@@ -169,14 +169,14 @@ namespace TpdHostInfo
         public HBA_LIBRARYATTRIBUTES GetVendorLibraryAttributes(uint AdapterIndex)
         {
             HBA_LIBRARYATTRIBUTES Attributes = new HBA_LIBRARYATTRIBUTES();
-            HBA_LIBRARYATTRIBUTES Attributes1 = new HBA_LIBRARYATTRIBUTES();
+            HBA_LIBRARYATTRIBUTES WrapperAttributes = new HBA_LIBRARYATTRIBUTES();
             Attributes.LibPath = new string('X', AttributeStringLength);
             Attributes.VName = new string('Y', AttributeStringLength);
             Attributes.VVersion = new string('Z', AttributeStringLength);
 
 
-            var err1 = HBA_GetVendorLibraryAttributes(AdapterIndex, out Attributes);
-            var err2 = HBA_GetWrapperLibraryAttributes(out Attributes1);
+            HBA_GetVendorLibraryAttributes(AdapterIndex, out Attributes);
+            HBA_GetWrapperLibraryAttributes(out WrapperAttributes);
 
 
             return Attributes;
@@ -239,7 +239,7 @@ namespace TpdHostInfo
                     byte b2 = Marshal.ReadByte(map, i++);
                     byte b3 = Marshal.ReadByte(map, i++);
                     byte b4 = Marshal.ReadByte(map, i);
-                    Log.Write(5, Convert.ToString(i - 3).PadLeft(4, '0') + " ===> " + Convert.ToString(b1, 16).ToString().PadLeft(2, '0') + Convert.ToString(b2, 16).ToString().PadLeft(2, '0') + Convert.ToString(b3, 16).ToString().PadLeft(2, '0') + Convert.ToString(b4, 16).ToString().PadLeft(2, '0'));
+                    Log.Write(5, Convert.ToString(i - 3).PadLeft(4, '0') + " ===> " + Convert.ToString(b1, 16).PadLeft(2, '0') + Convert.ToString(b2, 16).PadLeft(2, '0') + Convert.ToString(b3, 16).PadLeft(2, '0') + Convert.ToString(b4, 16).PadLeft(2, '0'));
                 }
             }
 
