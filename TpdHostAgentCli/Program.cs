@@ -19,7 +19,7 @@ namespace TpdHostAgentCli
         {
             // Built-in logging defaults: full trace and five log files. They apply to this run
             // before any command is handled.
-            LogBase.TraceLevel = 5; // default trace all level
+            LogBase.TraceLevel = (int)TraceLevel.Verbose; // default trace all level
             LogBase.MaxLogfileNumber = 5;
             var config = new TpdHostAgentSettings();
 
@@ -30,7 +30,7 @@ namespace TpdHostAgentCli
                 return;
             }
 
-            Log.Write(3, ">>>>>>Start the CLI program.");
+            Log.Write(TraceLevel.Info, ">>>>>>Start the CLI program.");
             string command = "";
             foreach (var c in args)
             {
@@ -38,7 +38,7 @@ namespace TpdHostAgentCli
                 // was typed.
                 command += " " + c; 
             }
-            Log.Write(3, "User typed command: TpdHostAgent" + command);
+            Log.Write(TraceLevel.Info, "User typed command: TpdHostAgent" + command);
 
             // The service controller is set up before the command is read, so even "help" prints
             // nothing if the service lookup fails.
@@ -146,7 +146,7 @@ namespace TpdHostAgentCli
                         return;
                     }
                     // The trace level must be 1 to 5, the same range that Usage lists.
-                    if (level < 1 || level > 5)
+                    if (level < (int)TraceLevel.Minimal || level > (int)TraceLevel.Verbose)
                     {
                         Console.WriteLine("Error: TraceLevel must be between 1 and 5");
                         return;
@@ -191,7 +191,7 @@ namespace TpdHostAgentCli
                     break;
             }
 
-            Log.Write(3, ">>>>>>Complete the CLI program.");
+            Log.Write(TraceLevel.Info, ">>>>>>Complete the CLI program.");
         }
 
         /// <summary>

@@ -91,12 +91,12 @@ namespace TpdHostInfo
         /// </summary>
         public void Load()
         {
-            LogMyTrace.Write(5, "HBA_LoadLibrary hbaapi.dll");
+            LogMyTrace.Write(TraceLevel.Verbose, "HBA_LoadLibrary hbaapi.dll");
             int status = HBA_LoadLibrary();
             if (status != HBA_STATUS_OK)
             {
-                LogMyTrace.Write(5, "HBA_LoadLibrary status = " + status);
-                Log.Write(5, "HBA_LoadLibrary status = " + status);
+                LogMyTrace.Write(TraceLevel.Verbose, "HBA_LoadLibrary status = " + status);
+                Log.Write(TraceLevel.Verbose, "HBA_LoadLibrary status = " + status);
                 throw new Exception("HBA_API: HBA_LoadLibrary failed. err = " + status);
             }
 
@@ -104,12 +104,12 @@ namespace TpdHostInfo
             // layout.
             if (bDebug)
             {
-                LogMyTrace.Write(5, "IntPtr size = " + IntPtr.Size);
-                LogMyTrace.Write(5, "Marshal.SizeOf(typeof(HBA_FCPID)) = " + Marshal.SizeOf(typeof(HBA_FCPID)));
-                LogMyTrace.Write(5, "Marshal.SizeOf(typeof(HBA_SCSIID)) = " + Marshal.SizeOf(typeof(HBA_SCSIID)));
-                LogMyTrace.Write(5, "Marshal.SizeOf(typeof(HBA_LUID)) = " + Marshal.SizeOf(typeof(HBA_LUID)));
-                LogMyTrace.Write(5, "Marshal.SizeOf(typeof(HBA_FCPSCSIENTRYV2)) = " + Marshal.SizeOf(typeof(HBA_FCPSCSIENTRYV2)));
-                LogMyTrace.Write(5, "Marshal.SizeOf(typeof(HBA_FCPTARGETMAPPINGV2)) = " + Marshal.SizeOf(typeof(HBA_FCPTARGETMAPPINGV2)));
+                LogMyTrace.Write(TraceLevel.Verbose, "IntPtr size = " + IntPtr.Size);
+                LogMyTrace.Write(TraceLevel.Verbose, "Marshal.SizeOf(typeof(HBA_FCPID)) = " + Marshal.SizeOf(typeof(HBA_FCPID)));
+                LogMyTrace.Write(TraceLevel.Verbose, "Marshal.SizeOf(typeof(HBA_SCSIID)) = " + Marshal.SizeOf(typeof(HBA_SCSIID)));
+                LogMyTrace.Write(TraceLevel.Verbose, "Marshal.SizeOf(typeof(HBA_LUID)) = " + Marshal.SizeOf(typeof(HBA_LUID)));
+                LogMyTrace.Write(TraceLevel.Verbose, "Marshal.SizeOf(typeof(HBA_FCPSCSIENTRYV2)) = " + Marshal.SizeOf(typeof(HBA_FCPSCSIENTRYV2)));
+                LogMyTrace.Write(TraceLevel.Verbose, "Marshal.SizeOf(typeof(HBA_FCPTARGETMAPPINGV2)) = " + Marshal.SizeOf(typeof(HBA_FCPTARGETMAPPINGV2)));
             }
 
         }
@@ -217,20 +217,20 @@ namespace TpdHostInfo
             // in the same memory order as the array. HbaPortWWN needs at least 8 bytes from index
             // 0.
             UInt64 aHbaPortWWN = BitConverter.ToUInt64(HbaPortWWN, 0);
-            LogMyTrace.Write(5, "GetFcpTargetMappingV2");
+            LogMyTrace.Write(TraceLevel.Verbose, "GetFcpTargetMappingV2");
 
             int allocatedSize;
             // The block comes from AllocHGlobal and must be released with FreeHGlobal.
             IntPtr map = Create_HBA_FCPTARGETMAPPINGV2_Array(8192, out allocatedSize);
 
-            if (bDebug) LogMyTrace.Write(5, "Map NumEntries BEFORE HBA_GetFcpTargetMappingV2 call = " + Marshal.ReadInt32(map));
+            if (bDebug) LogMyTrace.Write(TraceLevel.Verbose, "Map NumEntries BEFORE HBA_GetFcpTargetMappingV2 call = " + Marshal.ReadInt32(map));
             int err = HBA_GetFcpTargetMappingV2(HbaHandle, aHbaPortWWN, map);
-            LogMyTrace.Write(5, "Call HBA_GetFcpTargetMappingV2 return err = " + err);
-            Log.Write(5, "Call HBA_GetFcpTargetMappingV2 return err = " + err);
+            LogMyTrace.Write(TraceLevel.Verbose, "Call HBA_GetFcpTargetMappingV2 return err = " + err);
+            Log.Write(TraceLevel.Verbose, "Call HBA_GetFcpTargetMappingV2 return err = " + err);
 
             if (bDebug)
             {
-                LogMyTrace.Write(5, "Map NumEntries AFTER HBA_GetFcpTargetMappingV2 call = " + Marshal.ReadInt32(map));
+                LogMyTrace.Write(TraceLevel.Verbose, "Map NumEntries AFTER HBA_GetFcpTargetMappingV2 call = " + Marshal.ReadInt32(map));
                 // Each pass reads four bytes, advancing i three times inside the body and once
                 // more in the loop header. i - 3 is the offset of the group's first byte.
                 for (int i = 0; i < allocatedSize; ++i)
@@ -239,7 +239,7 @@ namespace TpdHostInfo
                     byte b2 = Marshal.ReadByte(map, i++);
                     byte b3 = Marshal.ReadByte(map, i++);
                     byte b4 = Marshal.ReadByte(map, i);
-                    Log.Write(5, Convert.ToString(i - 3).PadLeft(4, '0') + " ===> " + Convert.ToString(b1, 16).PadLeft(2, '0') + Convert.ToString(b2, 16).PadLeft(2, '0') + Convert.ToString(b3, 16).PadLeft(2, '0') + Convert.ToString(b4, 16).PadLeft(2, '0'));
+                    Log.Write(TraceLevel.Verbose, Convert.ToString(i - 3).PadLeft(4, '0') + " ===> " + Convert.ToString(b1, 16).PadLeft(2, '0') + Convert.ToString(b2, 16).PadLeft(2, '0') + Convert.ToString(b3, 16).PadLeft(2, '0') + Convert.ToString(b4, 16).PadLeft(2, '0'));
                 }
             }
 
@@ -312,8 +312,8 @@ namespace TpdHostInfo
 
             List<HBA_FCPSCSIENTRYV2> list = new List<HBA_FCPSCSIENTRYV2>();
 
-            LogMyTrace.Write(5, "Num FCP Map Entries = " + target.NumberOfEntries);
-            Log.Write(5, "Num FCP Map Entries = " + target.NumberOfEntries);
+            LogMyTrace.Write(TraceLevel.Verbose, "Num FCP Map Entries = " + target.NumberOfEntries);
+            Log.Write(TraceLevel.Verbose, "Num FCP Map Entries = " + target.NumberOfEntries);
 
             // The first entry comes from the header copy; with zero entries the list stays empty.
             if (target.NumberOfEntries > 0) list.Add(target.Entry);
@@ -336,15 +336,15 @@ namespace TpdHostInfo
 
         void PrintTargetMapping(HBA_FCPSCSIENTRYV2 e)
         {
-            LogMyTrace.Write(5, "PrintTargetMapping");
-            LogMyTrace.Write(5, "ScsiId.OSDeviceName     = " + e.ScsiId.OSDeviceName);
-            LogMyTrace.Write(5, "ScsiId.ScsiBusNumber    = " + e.ScsiId.ScsiBusNumber);
-            LogMyTrace.Write(5, "ScsiId.ScsiTargetNumber = " + e.ScsiId.ScsiTargetNumber);
-            LogMyTrace.Write(5, "ScsiId.ScsiOSLun        = " + e.ScsiId.ScsiOSLun);
-            LogMyTrace.Write(5, "e.FcpId.FcId            = " + Convert.ToString((long)e.FcpId.FcId, 16));
-            LogMyTrace.Write(5, "FcpId.NodeWWN           = " + BitConverter.ToString(e.FcpId.NodeWWN));
-            LogMyTrace.Write(5, "FcpId.PortWWN           = " + BitConverter.ToString(e.FcpId.PortWWN));
-            LogMyTrace.Write(5, "FcpId.FcpLun            = " + Convert.ToString((long)e.FcpId.FcpLun, 16));
+            LogMyTrace.Write(TraceLevel.Verbose, "PrintTargetMapping");
+            LogMyTrace.Write(TraceLevel.Verbose, "ScsiId.OSDeviceName     = " + e.ScsiId.OSDeviceName);
+            LogMyTrace.Write(TraceLevel.Verbose, "ScsiId.ScsiBusNumber    = " + e.ScsiId.ScsiBusNumber);
+            LogMyTrace.Write(TraceLevel.Verbose, "ScsiId.ScsiTargetNumber = " + e.ScsiId.ScsiTargetNumber);
+            LogMyTrace.Write(TraceLevel.Verbose, "ScsiId.ScsiOSLun        = " + e.ScsiId.ScsiOSLun);
+            LogMyTrace.Write(TraceLevel.Verbose, "e.FcpId.FcId            = " + Convert.ToString((long)e.FcpId.FcId, 16));
+            LogMyTrace.Write(TraceLevel.Verbose, "FcpId.NodeWWN           = " + BitConverter.ToString(e.FcpId.NodeWWN));
+            LogMyTrace.Write(TraceLevel.Verbose, "FcpId.PortWWN           = " + BitConverter.ToString(e.FcpId.PortWWN));
+            LogMyTrace.Write(TraceLevel.Verbose, "FcpId.FcpLun            = " + Convert.ToString((long)e.FcpId.FcpLun, 16));
         }
 
 
