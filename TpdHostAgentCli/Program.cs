@@ -198,7 +198,7 @@ namespace TpdHostAgentCli
         /// Returns true as soon as the service reports expectedStatus. It returns false after the
         /// wait runs out, and then the caller prints whatever status was last seen.
         /// </summary>
-        static bool WaitForServceStatusChange(ServiceControllerStatus expectedStatus)
+        static bool WaitForServiceStatusChange(ServiceControllerStatus expectedStatus)
         {
             // Polls once a second for up to 30 tries, so a start or stop gets about 30 seconds to
             // reach the expected state before this gives up.
@@ -229,7 +229,7 @@ namespace TpdHostAgentCli
                 return true;
             }
             svcCtr.Start();
-            if (WaitForServceStatusChange(ServiceControllerStatus.Running))
+            if (WaitForServiceStatusChange(ServiceControllerStatus.Running))
             {
                 Console.WriteLine("Host Explorer Service started.");
                 return true;
@@ -249,7 +249,7 @@ namespace TpdHostAgentCli
                 return true;
             }
             svcCtr.Stop();
-            if (WaitForServceStatusChange(ServiceControllerStatus.Stopped))
+            if (WaitForServiceStatusChange(ServiceControllerStatus.Stopped))
             {
                 Console.WriteLine("Host Explorer Service stopped.");
                 return true;
@@ -311,13 +311,13 @@ namespace TpdHostAgentCli
 
         }
 
-        private static void ListSendReceive(string what, TpdHostInfoHelper hst2)
+        private static void ListSendReceive(string what, TpdHostInfoHelper hst)
         {
             string buff = "";
             byte[] dataToSend;
             // Host details are gathered locally for every mode, even when no enclosure device is
             // found afterwards.
-            Dictionary<string, string> localInfo = hst2.GetHostInfo(false);
+            Dictionary<string, string> localInfo = hst.GetHostInfo(false);
 
             if (what.Equals("list"))
             {
@@ -327,7 +327,7 @@ namespace TpdHostAgentCli
                 }
             }
 
-            else if (hst2.NumberOfEnclosureDevices == 0)
+            else if (hst.NumberOfEnclosureDevices == 0)
                 Console.WriteLine("Error: No ZENTETRA Enclosure device found in the system");
             else if (what.Equals("push"))
             {
@@ -337,7 +337,7 @@ namespace TpdHostAgentCli
                 dataToSend = Encoding.ASCII.GetBytes(buff);
                 // The return value decides the message. It is false when the send did not reach
                 // one or more InServs.
-                if (hst2.SendHostInfo(localInfo))
+                if (hst.SendHostInfo(localInfo))
                     Console.WriteLine("Host info sent to all InServs");
                 else
                     Console.WriteLine("Error: Could not send host info to one or more inservs");
@@ -346,19 +346,19 @@ namespace TpdHostAgentCli
             {
                 // The result is keyed by InServ name. Each value holds that InServ's host details
                 // and may be empty.
-                var dic2 = hst2.ReceiveHostInfo();
-                if (dic2.Count == 0)
+                var received = hst.ReceiveHostInfo();
+                if (received.Count == 0)
                     Console.WriteLine("No host info received from any InServs");
                 else
                 {
-                    foreach (string key in dic2.Keys)
+                    foreach (string key in received.Keys)
                     {
                         Console.WriteLine("HostInfo from InServ " + key);
                         // An InServ that answered with nothing still gets its own header and
                         // separator.
-                        if (dic2[key].Count == 0)
+                        if (received[key].Count == 0)
                             Console.WriteLine("Host info is empty");
-                        foreach (string s in dic2[key].Values)
+                        foreach (string s in received[key].Values)
                             Console.WriteLine(s);
                         Console.WriteLine("----------------");
                     }
@@ -378,7 +378,7 @@ namespace TpdHostAgentCli
                 // The ones made by the last call are released before they are replaced.
                 if (svcCtr != null) svcCtr.Dispose();
                 if (tpdSvc != null) tpdSvc.Dispose();
-                tpdSvc = new TpdHostAgentSvc.TpdHostAgentService();
+                tpdSvc = new TpdHostAgentService();
                 svcCtr = new ServiceController(tpdSvc.ServiceName);
             }
             catch (Exception ex)
