@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using System.ServiceProcess;
 using TpdHostInfo;
@@ -313,8 +312,6 @@ namespace TpdHostAgentCli
 
         private static void ListSendReceive(string what, TpdHostInfoHelper hst)
         {
-            string buff = "";
-            byte[] dataToSend;
             // Host details are gathered locally for every mode, even when no enclosure device is
             // found afterwards.
             Dictionary<string, string> localInfo = hst.GetHostInfo(false);
@@ -331,10 +328,6 @@ namespace TpdHostAgentCli
                 Console.WriteLine("Error: No ZENTETRA Enclosure device found in the system");
             else if (what.Equals("push"))
             {
-                foreach (string s in localInfo.Values)
-                    buff += s + "\n";
-
-                dataToSend = Encoding.ASCII.GetBytes(buff);
                 // The return value decides the message. It is false when the send did not reach
                 // one or more InServs.
                 if (hst.SendHostInfo(localInfo))
