@@ -294,7 +294,7 @@ namespace TpdHostAgentSvc
 
           TpdHostInfo.Log.Write(TraceLevel.Info, "Sleeping " + refreshInterval + " seconds");
           // The interval is in seconds, so 30 becomes 30000 milliseconds.
-          Thread.Sleep(Convert.ToInt32(refreshInterval) * 1000);
+          Thread.Sleep(refreshInterval * 1000);
           // set firstime to false
           helper.isFirstTime = 0;
         }
@@ -312,7 +312,7 @@ namespace TpdHostAgentSvc
           helper = new TpdHostInfo.TpdHostInfoHelper();
           savedInfoSingleInserv.Clear();
           savedInfoDict.Clear();
-          Thread.Sleep(Convert.ToInt32(refreshInterval) * 1000);
+          Thread.Sleep(refreshInterval * 1000);
         }
       }
     }
