@@ -30,7 +30,7 @@ namespace TpdHostInfo
             get
             {
                 Version version = typeof(TpdHostAgentSettings).Assembly.GetName().Version;
-                object[] defaults = { 30, 0, 5, (int)TpdHostInfo.TraceLevel.Verbose, version.ToString(), version.Build };
+                object[] defaults = { 30, 0, 5, (int)TraceLevel.Verbose, version.ToString(), version.Build };
                 var settings = new Dictionary<TpdHostAgentSettingaParam, object>();
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(KeyName))
                 {
