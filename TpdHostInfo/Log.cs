@@ -34,19 +34,14 @@ namespace TpdHostInfo
         private static string fileName;
         private static int prunedFor;
 
-        public static void Write(TraceLevel level, string message)
-        {
-            Write((int)level, message);
-        }
-
         /// <summary>
         /// Writes the line when level is within TraceLevel. Opening a new day's file, or a changed
         /// MaxLogfileNumber, deletes the oldest files beyond MaxLogfileNumber. Logging never
         /// throws to its caller.
         /// </summary>
-        public static void Write(int level, string message)
+        public static void Write(TraceLevel level, string message)
         {
-            if (level > TraceLevel) return;
+            if ((int)level > TraceLevel) return;
             lock (sync)
             {
                 try
@@ -72,7 +67,7 @@ namespace TpdHostInfo
                         prunedFor = MaxLogfileNumber;
                     }
                     writer.BaseStream.Seek(0, SeekOrigin.End);
-                    writer.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " [" + level + "] " + message);
+                    writer.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " [" + (int)level + "] " + message);
                 }
                 catch (Exception)
                 {
@@ -88,12 +83,7 @@ namespace TpdHostInfo
     {
         public static void Write(TraceLevel level, string message)
         {
-            Write((int)level, message);
-        }
-
-        public static void Write(int level, string message)
-        {
-            if (level <= TraceLevel) System.Diagnostics.Trace.WriteLine("TpdHostAgent: " + message);
+            if ((int)level <= TraceLevel) System.Diagnostics.Trace.WriteLine("TpdHostAgent: " + message);
         }
     }
 }
